@@ -414,7 +414,8 @@ namespace SummonInheritanceFix
         /// Only minions owned by a player-controlled master other than themselves qualify.
         /// Categories are checked in order and the first match decides, so a name must be tested
         /// before any broader substring it contains: "DroneBackup" contains "Drone", and
-        /// "EngiTurret" contains "Turret".
+        /// "EngiTurret" contains "Turret". "SquidTurret" also contains "Turret", so the drone
+        /// category leaves it to its own, later one.
         /// </summary>
         public static bool ShouldInherit(CharacterMaster minionMaster, out CharacterMaster ownerMaster)
         {
@@ -472,8 +473,8 @@ namespace SummonInheritanceFix
 
             // 2. Drones & Turrets
             if ((currentBody != null && (HasBodyFlag(currentBody, 4194304L) || HasBodyFlag(currentBody, 33554432L)))
-                || prefabName.Contains("Drone") || prefabName.Contains("Turret")
-                || masterName.Contains("Drone") || masterName.Contains("Turret"))
+                || prefabName.Contains("Drone") || (prefabName.Contains("Turret") && !prefabName.Contains("SquidTurret"))
+                || masterName.Contains("Drone") || (masterName.Contains("Turret") && !masterName.Contains("SquidTurret")))
             {
                 return ModConfig.InheritDronesAndTurrets.Value;
             }
