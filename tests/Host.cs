@@ -46,7 +46,7 @@ namespace SummonInheritanceFix.Tests
                 Item("Wisp", ItemTier.Tier2, token: "ITEM_WISP_NAME"),
                 Item("Lantern", ItemTier.Tier1), Item("Banner", ItemTier.Tier1), Item("Beacon", ItemTier.Tier2),
                 Item("Totem", ItemTier.Tier2), Item("Altar", ItemTier.Tier2), Item("Shrine", ItemTier.Tier2),
-                Item("Zapper", ItemTier.Tier2), Item("Orb", ItemTier.Tier2)
+                Item("Zapper", ItemTier.Tier2), Item("Orb", ItemTier.Tier2), Item("Kennel", ItemTier.Tier2)
             },
             equipmentDefs = new[]
             {
@@ -144,6 +144,8 @@ namespace SummonInheritanceFix.Tests
         }
 
         public static ItemIndex Index(string item) => ItemCatalog.FindItemIndex(item);
+
+        public static ItemDef Def(string item) => ItemCatalog.GetItemDef(Index(item));
 
         public static void Give(CharacterMaster master, string item, int count = 1) => master.inventory.GiveItemPermanent(Index(item), count);
 
