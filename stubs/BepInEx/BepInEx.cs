@@ -14,16 +14,10 @@ namespace BepInEx
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
-        public string GUID { get; }
-
         public string Name { get; }
-
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -37,13 +31,7 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-
-        public DependencyFlags Flags { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -51,10 +39,7 @@ namespace BepInEx
     {
         public BepInIncompatibility(string IncompatibilityGUID)
         {
-            this.IncompatibilityGUID = IncompatibilityGUID;
         }
-
-        public string IncompatibilityGUID { get; }
     }
 
     // Logger and Config exist before the engine calls the plug-in's Awake.
@@ -90,16 +75,16 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
+        private readonly string sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
 
-        public string SourceName { get; }
+        public void LogInfo(object data) => Console.WriteLine("[Info   :" + sourceName + "] " + data);
 
-        public void LogInfo(object data) => Console.WriteLine("[Info   :" + SourceName + "] " + data);
-
-        public void LogWarning(object data) => Console.WriteLine("[Warning:" + SourceName + "] " + data);
+        public void LogWarning(object data) => Console.WriteLine("[Warning:" + sourceName + "] " + data);
     }
 }
 
