@@ -112,17 +112,7 @@ namespace RoR2
             return itemIndex >= 0 && (int)itemIndex < itemDefs.Length ? itemDefs[(int)itemIndex] : null;
         }
 
-        public static ItemIndex FindItemIndex(string name)
-        {
-            foreach (ItemDef def in itemDefs)
-            {
-                if (def.name == name)
-                {
-                    return def.itemIndex;
-                }
-            }
-            return ItemIndex.None;
-        }
+        public static ItemIndex FindItemIndex(string name) => Array.Find(itemDefs, def => def.name == name)?.itemIndex ?? ItemIndex.None;
     }
 
     public static class ItemTierCatalog
@@ -149,17 +139,7 @@ namespace RoR2
             return equipmentIndex >= 0 && (int)equipmentIndex < equipmentDefs.Length ? equipmentDefs[(int)equipmentIndex] : null;
         }
 
-        public static EquipmentIndex FindEquipmentIndex(string name)
-        {
-            foreach (EquipmentDef def in equipmentDefs)
-            {
-                if (def.name == name)
-                {
-                    return def.equipmentIndex;
-                }
-            }
-            return EquipmentIndex.None;
-        }
+        public static EquipmentIndex FindEquipmentIndex(string name) => Array.Find(equipmentDefs, def => def.name == name)?.equipmentIndex ?? EquipmentIndex.None;
     }
 }
 
