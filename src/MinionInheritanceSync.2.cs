@@ -114,15 +114,10 @@ namespace SummonInheritanceFix
                         continue;
                     }
 
-                    // Tier-disallowed items are skipped without adjusting their count, so earlier
-                    // copies stay if a tier is switched off later.
-                    if (!ModConfig.IsTierAllowed(itemDef))
-                    {
-                        continue;
-                    }
-
+                    // Tier-disallowed items count as not owned, so copies this component gave are
+                    // taken back if a tier is switched off later.
                     // target stack = owner's count * multiplier (at least 1), respecting cap
-                    int ownerCount = ownerInventory.GetItemCountPermanent(itemIndex);
+                    int ownerCount = ModConfig.IsTierAllowed(itemDef) ? ownerInventory.GetItemCountPermanent(itemIndex) : 0;
                     int targetCount = 0;
                     if (ownerCount > 0)
                     {
@@ -131,8 +126,8 @@ namespace SummonInheritanceFix
                     }
 
                     // The target is compared with the minion's whole count, so items the minion
-                    // had of its own count toward the target and can be removed when the owner has
-                    // fewer.
+                    // had of its own count toward the target, but only copies this component gave
+                    // are removed when the owner has fewer.
                     int minionCount = minionInventory.GetItemCountPermanent(itemIndex);
                     if (minionCount < targetCount)
                     {
@@ -142,10 +137,14 @@ namespace SummonInheritanceFix
                     }
                     else if (minionCount > targetCount)
                     {
-                        minionInventory.RemoveItemPermanent(itemIndex, minionCount - targetCount);
                         given.TryGetValue(itemIndex, out int oldCount);
-                        // Floored at zero, since the removal can exceed what this component gave.
-                        given[itemIndex] = Mathf.Max(0, oldCount - (minionCount - targetCount));
+                        // Capped at what this component gave, so the minion's own items stay.
+                        int toRemove = Mathf.Min(minionCount - targetCount, oldCount);
+                        if (toRemove > 0)
+                        {
+                            minionInventory.RemoveItemPermanent(itemIndex, toRemove);
+                        }
+                        given[itemIndex] = oldCount - toRemove;
                     }
                 }
 

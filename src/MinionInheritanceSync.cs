@@ -19,8 +19,8 @@ namespace SummonInheritanceFix
         private static readonly List<ItemIndex> eligibleItems = new List<ItemIndex>();
 
         // Item indices rejected by the blacklist (summon items, skill replacements,
-        // etc.). Kept separately so a previously inherited item that is now
-        // blacklisted can be revoked.
+        // etc.) or by the hidden and tier filters. Kept separately so a previously
+        // inherited item that is no longer eligible can be revoked.
         private static readonly HashSet<int> blockedItems = new HashSet<int>();
 
         /// <summary>
@@ -71,10 +71,12 @@ namespace SummonInheritanceFix
                 }
                 if (itemDef.hidden && !ModConfig.InheritHiddenItems.Value)
                 {
+                    blockedItems.Add((int)itemIndex);
                     continue;
                 }
                 if (!ModConfig.IsTierAllowed(itemDef))
                 {
+                    blockedItems.Add((int)itemIndex);
                     continue;
                 }
                 eligibleItems.Add(itemIndex);
@@ -299,7 +301,8 @@ namespace SummonInheritanceFix
             return 0;
         }
 
-        // Remove anything we previously gave that is now blacklisted.
+        // Remove anything we previously gave that is now blocked (blacklisted, hidden or of a
+        // disallowed tier).
         // Only items still in `given` are touched (we gave them).
         private int RevokeBlockedItems(Inventory minionInventory)
         {

@@ -383,7 +383,7 @@ namespace SummonInheritanceFix
                             // Registered through TryRegisterOption rather than directly, so this
                             // method never references RiskOfOptions types itself and a failed
                             // registration only logs a warning.
-                            TryRegisterOption(new RiskOfOptions.Options.CheckBoxOption(newEntry));
+                            TryRegisterOption(newEntry);
                         }
 
                         UnityEngine.Debug.Log($"[SummonInheritance] Dynamically registered tier: {cleanName} ({tierDef.tier})");
@@ -543,11 +543,11 @@ namespace SummonInheritanceFix
         /// installed.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining | System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
-        private static void TryRegisterOption(RiskOfOptions.Options.BaseOption option)
+        private static void TryRegisterOption(ConfigEntry<bool> entry)
         {
             try
             {
-                RiskOfOptions.ModSettingsManager.AddOption(option);
+                RiskOfOptions.ModSettingsManager.AddOption(new RiskOfOptions.Options.CheckBoxOption(entry));
             }
             catch (Exception ex)
             {

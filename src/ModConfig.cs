@@ -516,7 +516,7 @@ namespace SummonInheritanceFix
                         {
                             // Only newly discovered tiers are registered here. Base tiers were
                             // already added by TryRegisterBaseRiskOfOptions.
-                            TryRegisterOption(new RiskOfOptions.Options.CheckBoxOption(cfg));
+                            TryRegisterOption(cfg);
                         }
 
                         Debug.Log($"[SummonInheritance] Dynamically registered tier: {cleanName} ({tierDef.tier})");
@@ -673,13 +673,14 @@ namespace SummonInheritanceFix
 
         /// <summary>
         /// Internal method to register dynamic options with Risk of Options API.
-        /// Uses MethodImpl(NoInlining | NoOptimization) to prevent JIT verifier exceptions.
+        /// Uses MethodImpl(NoInlining | NoOptimization) to prevent JIT verifier exceptions. The
+        /// option is built here, so OnItemTierCatalogAvailable holds no RiskOfOptions type.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
-        private static void TryRegisterOption(RiskOfOptions.Options.BaseOption option)
+        private static void TryRegisterOption(ConfigEntry<bool> entry)
         {
             try {
-                RiskOfOptions.ModSettingsManager.AddOption(option);
+                RiskOfOptions.ModSettingsManager.AddOption(new RiskOfOptions.Options.CheckBoxOption(entry));
             } catch (Exception e) {
                 UnityEngine.Debug.LogWarning($"[SummonInheritance] Failed to register dynamic option: {e}");
             }

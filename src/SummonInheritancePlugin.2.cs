@@ -276,9 +276,11 @@ namespace SummonInheritanceFix
             }
 
             // Drone or robot-minion flags catch modded drones whose names lack "Drone" or
-            // "Turret".
+            // "Turret". "SquidTurret" also contains "Turret", so it is left to its own, later
+            // check.
             if (body != null && (HasBodyFlag(body, DroneFlag) || HasBodyFlag(body, RobotMinionFlag))
-                || prefabName.Contains("Drone") || prefabName.Contains("Turret") || masterName.Contains("Drone") || masterName.Contains("Turret"))
+                || prefabName.Contains("Drone") || (prefabName.Contains("Turret") && !prefabName.Contains("SquidTurret"))
+                || masterName.Contains("Drone") || (masterName.Contains("Turret") && !masterName.Contains("SquidTurret")))
             {
                 return ModConfig.InheritDronesAndTurrets.Value;
             }

@@ -1,5 +1,9 @@
+using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
 using RiskOfOptions;
 using RiskOfOptions.Options;
 using RoR2;
@@ -63,6 +67,19 @@ namespace SummonInheritanceFix.Tests
             CharacterMaster after = Minion("Drone2Master");
             Frames(3);
             Assert.Equal("", Items(after));
+        }
+
+        [Fact]
+        public void WithoutTheRiskOfOptionsAssemblyADiscoveredTierIsStillBound()
+        {
+            Boot(riskOfOptions: false);
+            // A second copy of the plug-in, loaded where the menu mod's assembly can't be found.
+            Assembly copy = new WithoutRiskOfOptions().LoadFromAssemblyPath(typeof(ModConfig).Assembly.Location);
+            typeof(GameObject).GetMethod("AddComponent").MakeGenericMethod(copy.GetType(typeof(SummonInheritancePlugin).FullName))
+                .Invoke(new GameObject("BepInEx_Manager"), null);
+
+            var tiers = (IDictionary)copy.GetType(typeof(ModConfig).FullName).GetField("TierDefNameConfigs").GetValue(null);
+            Assert.True(tiers.Contains("InheritTier_Relic"));
         }
 
         [Fact]
@@ -179,6 +196,11 @@ namespace SummonInheritanceFix.Tests
             Frames(1, 30f);
 
             Assert.True(Visible(aura));
+        }
+
+        private class WithoutRiskOfOptions : AssemblyLoadContext
+        {
+            protected override Assembly Load(AssemblyName name) => name.Name == "RiskOfOptions" ? throw new FileNotFoundException(name.Name) : null;
         }
 
         // An object with a renderer and a child with a light.

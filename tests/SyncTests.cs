@@ -109,19 +109,35 @@ namespace SummonInheritanceFix.Tests
             Assert.Equal("Feather 1", Items(fresh));
         }
 
-        [Fact]
-        public void BlacklistingAHeldItemTakesItFromMinionsWithoutAPickUp()
+        [Theory]
+        [InlineData("blacklist", "Feather 1, Marker 1")]
+        [InlineData("tier", "Feather 1")]
+        [InlineData("hidden", "Syringe 2, Feather 1")]
+        public void AHeldItemThatStopsBeingEligibleLeavesMinionsWithoutAPickUp(string setting, string expected)
         {
-            Boot();
+            Boot(() => ModConfig.InheritHiddenItems.Value = true);
             Give(Player, "Syringe", 2);
             Give(Player, "Feather");
+            Give(Player, "Marker");
             CharacterMaster drone = Minion("Drone1Master");
             Frames(3);
+            Assert.Equal("Syringe 2, Feather 1, Marker 1", Items(drone));
 
-            ModConfig.BlacklistedItems.Value += ", Syringe";
+            if (setting == "blacklist")
+            {
+                ModConfig.BlacklistedItems.Value += ", Syringe";
+            }
+            else if (setting == "tier")
+            {
+                ModConfig.TierConfigs[ItemTier.Tier1].Value = false;
+            }
+            else
+            {
+                ModConfig.InheritHiddenItems.Value = false;
+            }
             Frames(3);
 
-            Assert.Equal("Feather 1", Items(drone));
+            Assert.Equal(expected, Items(drone));
         }
 
         private static int Given(CharacterMaster[] drones)
