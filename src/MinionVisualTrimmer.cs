@@ -105,9 +105,8 @@ namespace SummonInheritanceFix
         {
             host = owner;
 
-            Action apply = Apply;
-            ModConfig.HideMinionAuraVisuals.SettingChanged += (m, args) => apply();
-            ModConfig.MinionVisualsToKeep.SettingChanged += (m, args) => RebuildKeepList();
+            ModConfig.HideMinionAuraVisuals.SettingChanged += (_, _) => Apply();
+            ModConfig.MinionVisualsToKeep.SettingChanged += (_, _) => RebuildKeepList();
 
             RebuildKeepList();
             // The keep list is built before Apply so the first evaluations already see it.

@@ -192,23 +192,23 @@ namespace SummonInheritanceFix
             InheritHiddenItems = config.Bind("4. Safety & Blacklist", "InheritHiddenItems", false, "Also copy hidden items (internal marker/helper items that never show in the inventory). Leave off unless a mod you use relies on a hidden item to give its effect to minions.");
             // Only settings that change eligibility increment EligibilityVersion. Visual and
             // performance settings do not.
-            InheritHiddenItems.SettingChanged += (m, @as) => { EligibilityVersion++; SummonInheritancePlugin.RequestSyncAll(); };
+            InheritHiddenItems.SettingChanged += (_, _) => { EligibilityVersion++; SummonInheritancePlugin.RequestSyncAll(); };
             HideMinionAuraVisuals = config.Bind("7. Visuals", "HideMinionAuraVisuals", false, "Cosmetic only. Hides the auras, rings and indicators that items create around your minions (Focus Crystal, Bustling Fungus, modded item auras...). Only the drawing is turned off: the effects still work exactly the same. Helps readability and frame rate with many minions. Each player can turn this on for themselves, it does not have to be the host. Auras already on screen when you turn this off come back the next time they are created (for example next stage).");
             MinionVisualsToKeep = config.Bind("7. Visuals", "MinionVisualsToKeep", "", "Comma-separated name parts of aura objects that must stay visible even when HideMinionAuraVisuals is on, for example: Shield, Warbanner. Names are listed in the log when LogMinionVisuals is on.");
             LogMinionVisuals = config.Bind("7. Visuals", "LogMinionVisuals", false, "Write to the log the name of each aura object found on a minion and whether it was hidden or kept. Use it to find names for MinionVisualsToKeep, or to report an aura that is not being hidden.");
             MinionVisualScanSeconds = config.Bind("7. Visuals", "MinionVisualScanSeconds", 1f, "How often (in seconds) the mod processes newly created auras on minions. Lower hides new auras sooner, higher costs a little less. New auras are reported by the game as they are created, so this does not search the scene (only a rare safety scan does).");
-            InheritDios.SettingChanged += (m, @as) => { EligibilityVersion++; SummonInheritancePlugin.RequestSyncAll(); };
-            InheritModdedOrUnknownTiers.SettingChanged += (m, @as) => { EligibilityVersion++; SummonInheritancePlugin.RequestSyncAll(); };
-            BlockSummonItems.SettingChanged += (m, @as) => { EligibilityVersion++; SummonInheritancePlugin.RequestSyncAll(); };
+            InheritDios.SettingChanged += (_, _) => { EligibilityVersion++; SummonInheritancePlugin.RequestSyncAll(); };
+            InheritModdedOrUnknownTiers.SettingChanged += (_, _) => { EligibilityVersion++; SummonInheritancePlugin.RequestSyncAll(); };
+            BlockSummonItems.SettingChanged += (_, _) => { EligibilityVersion++; SummonInheritancePlugin.RequestSyncAll(); };
             // Both rebuilds read config entries, so they must run after every Bind above.
             // UpdateBlacklistCache reads BlacklistedItems.Value without a null check.
             RebuildSummonSets();
             UpdateBlacklistCache();
             // Editing any list in the file or menu reparses its cached sets immediately.
-            BlacklistedItems.SettingChanged += (m, @as) => { UpdateBlacklistCache(); };
-            ExtraSummonItems.SettingChanged += (m, @as) => { RebuildSummonSets(); };
-            ExtraSummonEquipment.SettingChanged += (m, @as) => { RebuildSummonSets(); };
-            LearnedSummonItems.SettingChanged += (m, @as) => { RebuildSummonSets(); };
+            BlacklistedItems.SettingChanged += (_, _) => { UpdateBlacklistCache(); };
+            ExtraSummonItems.SettingChanged += (_, _) => { RebuildSummonSets(); };
+            ExtraSummonEquipment.SettingChanged += (_, _) => { RebuildSummonSets(); };
+            LearnedSummonItems.SettingChanged += (_, _) => { RebuildSummonSets(); };
 
             // Register Risk of Options settings
             if (riskOfOptionsInstalled)
@@ -222,9 +222,9 @@ namespace SummonInheritanceFix
 
             // The tier scan is registered first, so modded tiers can be bound as soon as the tier
             // catalog is loaded.
-            ItemTierCatalog.availability.CallWhenAvailable(new Action(OnItemTierCatalogAvailable));
-            ItemCatalog.availability.CallWhenAvailable(new Action(OnItemCatalogAvailable));
-            EquipmentCatalog.availability.CallWhenAvailable(new Action(OnEquipmentCatalogAvailable));
+            ItemTierCatalog.availability.CallWhenAvailable(OnItemTierCatalogAvailable);
+            ItemCatalog.availability.CallWhenAvailable(OnItemCatalogAvailable);
+            EquipmentCatalog.availability.CallWhenAvailable(OnEquipmentCatalogAvailable);
         }
 
         // ------------------------------------------------------------------
@@ -478,7 +478,7 @@ namespace SummonInheritanceFix
             var cfg = config.Bind("2. Item Tiers", key, true, "Inherit " + name + " items.");
             TierConfigs[tier] = cfg;
             TierDefNameConfigs[key] = cfg; // Bind under key payload too
-            cfg.SettingChanged += (m, @as) => { EligibilityVersion++; SummonInheritancePlugin.RequestSyncAll(); };
+            cfg.SettingChanged += (_, _) => { EligibilityVersion++; SummonInheritancePlugin.RequestSyncAll(); };
         }
 
         private static void OnItemTierCatalogAvailable()
@@ -510,7 +510,7 @@ namespace SummonInheritanceFix
                         // Stored under both the def name and the key, so IsTierAllowed finds it by
                         // def name and later scans see it as already mapped.
                         TierDefNameConfigs[key] = cfg;
-                        cfg.SettingChanged += (m, @as) => { EligibilityVersion++; SummonInheritancePlugin.RequestSyncAll(); };
+                        cfg.SettingChanged += (_, _) => { EligibilityVersion++; SummonInheritancePlugin.RequestSyncAll(); };
 
                         if (riskOfOptionsInstalled)
                         {
