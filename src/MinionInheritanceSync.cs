@@ -131,17 +131,17 @@ namespace SummonInheritanceFix
         /// Names of items this component currently supplies, compared case-insensitively. Copies
         /// the minion got from elsewhere are not listed.
         /// </summary>
-        public System.Collections.Generic.HashSet<string> GetInheritedItemNames()
+        public HashSet<string> GetInheritedItemNames()
         {
-            var set = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            var set = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
             foreach (var kvp in given)
             {
                 if (kvp.Value > 0)
                 {
-                    ItemDef id = ItemCatalog.GetItemDef(kvp.Key);
-                    if (id != null)
+                    ItemDef itemDef = ItemCatalog.GetItemDef(kvp.Key);
+                    if (itemDef != null)
                     {
-                        set.Add(id.name);
+                        set.Add(itemDef.name);
                     }
                 }
             }

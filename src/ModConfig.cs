@@ -304,7 +304,7 @@ namespace SummonInheritanceFix
                 if (!getStringLookedUp)
                 {
                     getStringLookedUp = true;
-                    getStringWithLanguage = typeof(RoR2.Language).GetMethod("GetString", new[] { typeof(string), typeof(string) });
+                    getStringWithLanguage = typeof(Language).GetMethod("GetString", new[] { typeof(string), typeof(string) });
                 }
                 if (getStringWithLanguage != null)
                 {
@@ -407,7 +407,7 @@ namespace SummonInheritanceFix
             {
                 // Unresolved names stay in the set. They are only logged, because a missing mod
                 // leaves them unused.
-                var missing = new System.Collections.Generic.List<string>();
+                var missing = new List<string>();
                 foreach (string name in summonItemSet)
                 {
                     if (ItemCatalog.FindItemIndex(name) == ItemIndex.None) missing.Add(name);
@@ -418,7 +418,7 @@ namespace SummonInheritanceFix
                     SummonInheritancePlugin.Log.LogInfo("Loop protection: all " + summonItemSet.Count + " summon-item names resolved.");
                 if (DumpItemCodenames.Value)
                 {
-                    var all = new System.Collections.Generic.List<string>();
+                    var all = new List<string>();
                     foreach (ItemIndex ii in ItemCatalog.allItems)
                     {
                         ItemDef d = ItemCatalog.GetItemDef(ii);
@@ -440,7 +440,7 @@ namespace SummonInheritanceFix
         {
             try
             {
-                var missing = new System.Collections.Generic.List<string>();
+                var missing = new List<string>();
                 foreach (string name in summonEquipmentSet)
                 {
                     if (EquipmentCatalog.FindEquipmentIndex(name) == EquipmentIndex.None) missing.Add(name);
@@ -451,7 +451,7 @@ namespace SummonInheritanceFix
                     SummonInheritancePlugin.Log.LogInfo("Loop protection: all " + summonEquipmentSet.Count + " summon-equipment names resolved.");
                 if (DumpItemCodenames.Value)
                 {
-                    var all = new System.Collections.Generic.List<string>();
+                    var all = new List<string>();
                     // Equipment indexes run from 0 to equipmentCount - 1, so a plain counter
                     // covers the whole catalog.
                     for (int i = 0; i < EquipmentCatalog.equipmentCount; i++)
@@ -634,7 +634,7 @@ namespace SummonInheritanceFix
                         }
                     }
                 } catch (Exception iconEx) {
-                    UnityEngine.Debug.LogWarning($"[SummonInheritance] Failed to load embedded icon: {iconEx}");
+                    Debug.LogWarning($"[SummonInheritance] Failed to load embedded icon: {iconEx}");
                 }
                 RiskOfOptions.ModSettingsManager.AddOption(new RiskOfOptions.Options.CheckBoxOption(ModEnabled));
                 RiskOfOptions.ModSettingsManager.AddOption(new RiskOfOptions.Options.CheckBoxOption(LiveSync));
@@ -667,7 +667,7 @@ namespace SummonInheritanceFix
                 RiskOfOptions.ModSettingsManager.AddOption(new RiskOfOptions.Options.CheckBoxOption(HideMinionAuraVisuals));
                 RiskOfOptions.ModSettingsManager.AddOption(new RiskOfOptions.Options.CheckBoxOption(VerboseLogging));
             } catch (Exception e) {
-                UnityEngine.Debug.LogWarning($"[SummonInheritance] Failed to register base RiskOfOptions: {e}");
+                Debug.LogWarning($"[SummonInheritance] Failed to register base RiskOfOptions: {e}");
             }
         }
 
@@ -682,7 +682,7 @@ namespace SummonInheritanceFix
             try {
                 RiskOfOptions.ModSettingsManager.AddOption(new RiskOfOptions.Options.CheckBoxOption(entry));
             } catch (Exception e) {
-                UnityEngine.Debug.LogWarning($"[SummonInheritance] Failed to register dynamic option: {e}");
+                Debug.LogWarning($"[SummonInheritance] Failed to register dynamic option: {e}");
             }
         }
 

@@ -111,11 +111,11 @@ namespace SummonInheritanceFix
                 if (culprits.Count == 0)
                 {
                     SummonInheritancePlugin.Log.LogInfo("SummonWatcher: an inheriting minion summoned an ally, but no inherited item could be attributed. The new ally was blocked from inheriting.");
-                    if (UnityEngine.Time.unscaledTime >= nextDiagTime)
+                    if (Time.unscaledTime >= nextDiagTime)
                     {
                         // Diagnostic dumps are throttled to one per 15 seconds because
                         // unattributed summons can repeat often.
-                        nextDiagTime = UnityEngine.Time.unscaledTime + 15f;
+                        nextDiagTime = Time.unscaledTime + 15f;
                         SummonInheritancePlugin.Log.LogInfo("SummonWatcher DIAG: spawned master = " + __result.name + "; summoner master = " + summoner.name
                             + "; inherited items = " + candidateItemNames.Count + "; ItemDefs found in caller IL = [" + string.Join(", ", refs) + "]");
                         foreach (string frame in diag)
