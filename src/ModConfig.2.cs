@@ -464,8 +464,8 @@ namespace SummonInheritanceFix
                 // ===== ICON & MOD DESCRIPTION =====
                 RiskOfOptions.ModSettingsManager.SetModDescription(
                     "Allows all summoned minions, drones, turrets, and allied creatures in your team to inherit your items and equipment.",
-                    "com.SummonInheritanceFix.Fork",
-                    "SummonInheritanceFix");
+                    SummonInheritancePlugin.PluginGUID,
+                    SummonInheritancePlugin.PluginName);
 
                 // Logo embedded directly in the DLL as an EmbeddedResource.
                 try
@@ -485,7 +485,7 @@ namespace SummonInheritanceFix
                             if (UnityEngine.ImageConversion.LoadImage(texture, buffer))
                             {
                                 var sprite = UnityEngine.Sprite.Create(texture, new UnityEngine.Rect(0, 0, texture.width, texture.height), new UnityEngine.Vector2(0.5f, 0.5f));
-                                RiskOfOptions.ModSettingsManager.SetModIcon(sprite, "com.SummonInheritanceFix.Fork", "SummonInheritanceFix");
+                                RiskOfOptions.ModSettingsManager.SetModIcon(sprite, SummonInheritancePlugin.PluginGUID, SummonInheritancePlugin.PluginName);
                             }
                         }
                     }

@@ -614,8 +614,8 @@ namespace SummonInheritanceFix
             try {
                 RiskOfOptions.ModSettingsManager.SetModDescription(
                     "Allows all summoned minions, drones, turrets, and allied creatures in your team to inherit your items and equipment.",
-                    "com.SummonInheritanceFix.Fork",
-                    "SummonInheritanceFix");
+                    SummonInheritancePlugin.PluginGUID,
+                    SummonInheritancePlugin.PluginName);
                 try {
                     // A missing resource yields a null stream and simply leaves the mod without an
                     // icon.
@@ -629,7 +629,7 @@ namespace SummonInheritanceFix
                             var tex = new Texture2D(256, 256, TextureFormat.RGBA32, false);
                             if (ImageConversion.LoadImage(tex, bytes)) {
                                 var sprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
-                                RiskOfOptions.ModSettingsManager.SetModIcon(sprite, "com.SummonInheritanceFix.Fork", "SummonInheritanceFix");
+                                RiskOfOptions.ModSettingsManager.SetModIcon(sprite, SummonInheritancePlugin.PluginGUID, SummonInheritancePlugin.PluginName);
                             }
                         }
                     }

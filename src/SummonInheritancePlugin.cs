@@ -58,7 +58,7 @@ namespace SummonInheritanceFix
             Run.onRunStartGlobal += OnRunBoundary;
             Run.onRunDestroyGlobal += OnRunBoundary;
             MinionVisualTrimmer.Init(this);
-            Logger.LogInfo("SummonInheritance v1.7.0 initialized (dynamic tiers + summon-loop protection).");
+            Logger.LogInfo("SummonInheritance v" + PluginVersion + " initialized (dynamic tiers + summon-loop protection).");
         }
 
         private void OnDestroy()
