@@ -54,7 +54,7 @@ namespace SummonInheritanceFix
         // --- Loop protection (summon-causing item detection) ---
 
         // Built-in list of items that spawn allies.
-                        private static readonly string[] BuiltinSummonItems = {
+        private static readonly string[] BuiltinSummonItems = {
             "BeetleGland",        // Queen's Gland
             "RoboBallBuddy",
             "TitanGoldDuringTP",  // Halcyon Seed
@@ -65,7 +65,7 @@ namespace SummonInheritanceFix
             "VoidMegaCrabItem",
             "GummyClone",
             "MinionLeash"
-                    };
+        };
         private static readonly string[] BuiltinSummonEquipment = {
             "DroneBackup",        // The Back-up!
         };
@@ -477,7 +477,7 @@ namespace SummonInheritanceFix
         {
             var cfg = config.Bind("2. Item Tiers", key, true, "Inherit " + name + " items.");
             TierConfigs[tier] = cfg;
-            TierDefNameConfigs[key] = cfg; // Bind under key payload too
+            TierDefNameConfigs[key] = cfg; // Also bound under its key
             cfg.SettingChanged += (_, _) => { EligibilityVersion++; SummonInheritancePlugin.RequestSyncAll(); };
         }
 
