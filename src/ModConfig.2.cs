@@ -275,7 +275,7 @@ namespace SummonInheritanceFix
             // Off by default: ExtraLife is one of the built-in items only excluded through this
             // toggle, not the blacklist.
             InheritDios = config.Bind("4. Safety & Blacklist", "InheritDios", false, "Allow summons to inherit ExtraLife (Dio's Best Friend). Disabled by default to prevent drone revival bugs.");
-            // The default overlaps the built-in summon list on purpose-free terms: these names
+            // The default overlaps the built-in summon list: these names
             // stay blocked even when BlockSummonItems is turned off, because the blacklist is
             // checked independently.
             BlacklistedItems = config.Bind("4. Safety & Blacklist", "BlacklistedItems", "LunarPrimaryReplacement, LunarSecondaryReplacement, LunarUtilityReplacement, LunarSpecialReplacement, TitanGoldDuringTP, RoboBallBuddy, BeetleGland, MinionLeash, Ghost", "Comma-separated item codenames to blacklist from being given to summons.");

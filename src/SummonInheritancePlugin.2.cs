@@ -40,8 +40,8 @@ namespace SummonInheritanceFix
         private void Awake()
         {
             Instance = this;
-            Log = base.Logger;
-            ModConfig.Init(base.Config);
+            Log = Logger;
+            ModConfig.Init(Config);
             SummonWatcher.Install();
 
             // Connect to RoR2 game events
@@ -52,7 +52,7 @@ namespace SummonInheritanceFix
             Inventory.onInventoryChangedGlobal += OnInventoryChanged;
             Stage.onStageStartGlobal += OnStageStart;
 
-            base.Logger.LogInfo("SummonInheritance v" + PluginVersion + " initialized (dynamic tiers + summon-loop protection).");
+            Logger.LogInfo("SummonInheritance v" + PluginVersion + " initialized (dynamic tiers + summon-loop protection).");
         }
 
         private void OnDestroy()
