@@ -61,20 +61,11 @@ namespace SummonInheritanceFix
                 {
                     continue;
                 }
-                // The blacklist is checked before the hidden and tier filters. That way a
-                // blacklisted item always lands in blockedItems and can be revoked, whatever the
-                // other settings are.
-                if (IsBlacklisted(itemDef))
-                {
-                    blockedItems.Add((int)itemIndex);
-                    continue;
-                }
-                if (itemDef.hidden && !ModConfig.InheritHiddenItems.Value)
-                {
-                    blockedItems.Add((int)itemIndex);
-                    continue;
-                }
-                if (!ModConfig.IsTierAllowed(itemDef))
+                // Blacklisted, hidden and tier-disallowed items all land in blockedItems, so
+                // copies given earlier can be revoked whichever filter turns them away.
+                if (IsBlacklisted(itemDef)
+                    || (itemDef.hidden && !ModConfig.InheritHiddenItems.Value)
+                    || !ModConfig.IsTierAllowed(itemDef))
                 {
                     blockedItems.Add((int)itemIndex);
                     continue;
